@@ -40,11 +40,18 @@ namespace AsyncHandler
 
 				Thread th = new Thread(() =>
 				{
-					while (Listen)
+					try
 					{
-						Thread.Sleep(10);
-						if (listener.Pending())
-							ListenerAccepts(listener.AcceptTcpClient());
+						while (Listen)
+						{
+							Thread.Sleep(10);
+							if (listener.Pending())
+								ListenerAccepts(listener.AcceptTcpClient());
+						}
+					}
+					catch (Exception)
+					{
+						// CloseConnection stopped the listener while this thread slept.
 					}
 				});
 				th.Start();
