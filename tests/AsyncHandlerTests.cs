@@ -1,0 +1,158 @@
+using AsyncHandler;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+namespace AsyncHandler.Tests
+{
+	// All tests share the fixed port 3781, so they stay in this one class and run one after another.
+	// Server and clients are joined as MainWindow joins them on the debug path (127.0.0.1).
+	public class AsyncHandlerTests : IDisposable
+	{
+		AsyncServer server = new AsyncServer();
+		List<AsyncClient> clients = new List<AsyncClient>();
+		List<IDisposable> sockets = new List<IDisposable>();
+		int count = -1;
+
+		// A test sends only once the server has accepted every client: a frame that is already
+		// waiting when the server accepts its sender is lost.
+		public AsyncHandlerTests()
+		{
+			server.OnClientsChanged += (s, e) => count = e;
+		}
+
+		public void Dispose()
+		{
+			foreach (AsyncClient client in clients)
+				client.CloseConnection();
+			foreach (IDisposable socket in sockets)
+				socket.Dispose();
+			server.CloseConnection();
+		}
+
+		AsyncClient Connect()
+		{
+			AsyncClient client = new AsyncClient();
+			clients.Add(client);
+			Assert.True(client.InitClient(true));
+			return client;
+		}
+
+		TcpClient ConnectRaw()
+		{
+			TcpClient raw = new TcpClient();
+			sockets.Add(raw);
+			raw.Connect(IPAddress.Loopback, 3781);
+			return raw;
+		}
+
+		static bool WaitFor(Func<bool> done)
+		{
+			for (int i = 0; i < 500 && !done(); i++)
+				Thread.Sleep(10);
+			return done();
+		}
+
+		[Fact]
+		public void ClientsConnectAndTheCountFollowsThem()
+		{
+			Assert.True(server.InitServer(false));
+			AsyncClient first = Connect();
+			AsyncClient second = Connect();
+			Assert.True(WaitFor(() => count == 2));
+
+			first.CloseConnection();
+			Assert.True(WaitFor(() => count == 1));
+			second.CloseConnection();
+			Assert.True(WaitFor(() => count == 0));
+		}
+
+		[Fact]
+		public void SayReachesEveryClientAndPingIsNotRelayed()
+		{
+			Assert.True(server.InitServer(false));
+			AsyncClient sender = Connect();
+			AsyncClient other = Connect();
+			List<string> senderHeard = new List<string>();
+			List<string> otherHeard = new List<string>();
+			sender.OnSayingText += (s, text) => senderHeard.Add(text);
+			other.OnSayingText += (s, text) => otherHeard.Add(text);
+			TcpClient watcher = ConnectRaw();
+			Assert.True(WaitFor(() => count == 3));
+
+			// Two frames sent one right after the other on one socket are not both read, so another
+			// client pings.
+			other.SendData(new NetPackClass { Net_ID = 0, Net_Name = "Ping" }.toJson());
+			sender.SendData(new NetPackClass { Net_ID = 1, Net_Name = "SAY|", Net_B64 = "hello all" }.toJson());
+			Assert.True(WaitFor(() => senderHeard.Count == 1 && otherHeard.Count == 1));
+			Thread.Sleep(200);
+			Assert.Equal(new[] { "hello all" }, senderHeard);
+			Assert.Equal(new[] { "hello all" }, otherHeard);
+			byte[] seen = new byte[watcher.Available];
+			watcher.Client.Receive(seen);
+			string relayed = Encoding.ASCII.GetString(seen);
+			Assert.Contains("hello all", relayed);
+			Assert.DoesNotContain("Ping", relayed);
+		}
+
+		[Fact]
+		public void SoundIsRelayedSavedAndPlayed()
+		{
+			string saved = AppDomain.CurrentDomain.BaseDirectory + "/Sounds/relayed.wav";
+			File.Delete(saved);
+			byte[] sound = File.ReadAllBytes(AppDomain.CurrentDomain.BaseDirectory + "/Sounds/silence.wav");
+			Assert.True(server.InitServer(false));
+			// The one-shot sender of MainWindow: it hears its own sound and may then be closed.
+			AsyncClient client = Connect();
+			int canBeClosed = 0;
+			client.OnCanBeClosed += (s, ok) => canBeClosed++;
+			client.wasOneTimeSender = true;
+			Assert.True(WaitFor(() => count == 1));
+
+			client.SendData(new NetPackClass { Net_ID = 10, Net_Name = "relayed.wav", Net_B64 = Convert.ToBase64String(sound) }.toJson());
+			// Once as playback starts, once as it stops.
+			Assert.True(WaitFor(() => canBeClosed == 2));
+			Assert.Equal(sound, File.ReadAllBytes(saved));
+			File.Delete(saved);
+		}
+
+		[Fact]
+		public void AFrameWithoutALengthIsRefused()
+		{
+			string log = AppDomain.CurrentDomain.BaseDirectory + "/log.txt";
+			File.Delete(log);
+			Assert.True(server.InitServer(false));
+			TcpClient raw = ConnectRaw();
+			Assert.True(WaitFor(() => count == 1));
+			raw.Client.Send(Encoding.ASCII.GetBytes("abcdefg{}"));
+			Assert.True(WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Invalid frame length.")));
+			server.CloseConnection();
+
+			TcpListener fakeServer = new TcpListener(IPAddress.Loopback, 3781);
+			sockets.Add(fakeServer);
+			fakeServer.Start();
+			AsyncClient client = Connect();
+			TcpClient accepted = fakeServer.AcceptTcpClient();
+			sockets.Add(accepted);
+			accepted.Client.Send(Encoding.ASCII.GetBytes("abcdefg{}"));
+			Assert.True(WaitFor(() => !client.Connected));
+		}
+
+		[Fact]
+		public void AStoppedServerRefusesClientsAndCanStartAgain()
+		{
+			Assert.True(server.InitServer(false));
+			server.CloseConnection();
+			Thread.Sleep(100);
+			Assert.False(new AsyncClient().InitClient(true));
+
+			Assert.True(server.InitServer(false));
+			Connect();
+		}
+	}
+}
