@@ -118,14 +118,16 @@ namespace SoundTrigger
                 }
 
             }
-            // serv.txt takes precedence over servd.txt. Only the servd.txt path subscribes to
-            // client-count updates, so the Clients label stays at 0 with serv.txt.
+            // serv.txt takes precedence over servd.txt. Both server paths show the client count.
+            // The client speaks SAY texts however it gets connected: at start-up or with Connect.
+            Client.OnSayingText += Client_OnSayingText;
             if(System.IO.File.Exists(AppDomain.CurrentDomain.BaseDirectory + "/serv.txt"))
             {
                 if(Server.InitServer(true))
                 {
                     EllConnected.Fill = new SolidColorBrush(Colors.Green);
                     connect.IsEnabled = false;
+                    Server.OnClientsChanged += Server_OnClientsChanged;
                 }
             }
             else
@@ -148,7 +150,6 @@ namespace SoundTrigger
 	                if (Client.InitClient(debug))
 	                {
 	                    EllConnected.Fill = new SolidColorBrush(Colors.Green);
-	                    Client.OnSayingText += Client_OnSayingText;
 	                }
                 }
             }
@@ -289,7 +290,7 @@ namespace SoundTrigger
             float vol = ((int)Volume.Value) / 100f;
             // Clicking Test is what persists the volume. Moving the slider alone only changes the
             // live client volume.
-            System.IO.File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "/server.cfg", Volume.Value.ToString());
+            System.IO.File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "/server.cfg", ((int)Volume.Value).ToString());
             Client.SetVolume((int)Volume.Value);
             Client.StartAudioPlayer(AppDomain.CurrentDomain.BaseDirectory + "/test.wav", vol);
         }
