@@ -148,6 +148,7 @@ namespace AsyncHandler.Tests
 		{
 			Assert.True(server.InitServer(false));
 			server.CloseConnection();
+			// Time for the accept thread to wake on the stopped listener; the process must live on.
 			Thread.Sleep(100);
 			Assert.False(new AsyncClient().InitClient(true));
 
