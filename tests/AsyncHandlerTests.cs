@@ -19,8 +19,6 @@ namespace AsyncHandler.Tests
 		List<IDisposable> sockets = new List<IDisposable>();
 		int count = -1;
 
-		// A test sends only once the server has accepted every client: a frame that is already
-		// waiting when the server accepts its sender is lost.
 		public AsyncHandlerTests()
 		{
 			server.OnClientsChanged += (s, e) => count = e;
@@ -51,9 +49,9 @@ namespace AsyncHandler.Tests
 			return raw;
 		}
 
-		static bool WaitFor(Func<bool> done)
+		static bool WaitFor(Func<bool> done, int tries = 500)
 		{
-			for (int i = 0; i < 500 && !done(); i++)
+			for (int i = 0; i < tries && !done(); i++)
 				Thread.Sleep(10);
 			return done();
 		}
@@ -80,23 +78,24 @@ namespace AsyncHandler.Tests
 			AsyncClient other = Connect();
 			List<string> senderHeard = new List<string>();
 			List<string> otherHeard = new List<string>();
-			sender.OnSayingText += (s, text) => senderHeard.Add(text);
-			other.OnSayingText += (s, text) => otherHeard.Add(text);
+			sender.OnSayingText += (s, text) => { lock (senderHeard) senderHeard.Add(text); };
+			other.OnSayingText += (s, text) => { lock (otherHeard) otherHeard.Add(text); };
 			TcpClient watcher = ConnectRaw();
 			Assert.True(WaitFor(() => count == 3));
 
-			// Two frames sent one right after the other on one socket are not both read, so another
-			// client pings.
-			other.SendData(new NetPackClass { Net_ID = 0, Net_Name = "Ping" }.toJson());
-			sender.SendData(new NetPackClass { Net_ID = 1, Net_Name = "SAY|", Net_B64 = "hello all" }.toJson());
-			Assert.True(WaitFor(() => senderHeard.Count == 1 && otherHeard.Count == 1));
+			// Frames right after each other on one socket, to the server and back from it.
+			NetPackClass say = new NetPackClass { Net_ID = 1, Net_Name = "SAY|", Net_B64 = "Grüße an alle" };
+			sender.SendData(new NetPackClass { Net_ID = 0, Net_Name = "Ping" }.toJson());
+			sender.SendData(say.toJson());
+			sender.SendData(say.toJson());
+			Assert.True(WaitFor(() => senderHeard.Count == 2 && otherHeard.Count == 2));
 			Thread.Sleep(200);
-			Assert.Equal(new[] { "hello all" }, senderHeard);
-			Assert.Equal(new[] { "hello all" }, otherHeard);
+			Assert.Equal(new[] { say.Net_B64, say.Net_B64 }, senderHeard);
+			Assert.Equal(new[] { say.Net_B64, say.Net_B64 }, otherHeard);
 			byte[] seen = new byte[watcher.Available];
 			watcher.Client.Receive(seen);
-			string relayed = Encoding.ASCII.GetString(seen);
-			Assert.Contains("hello all", relayed);
+			string relayed = Encoding.UTF8.GetString(seen);
+			Assert.Contains("Grüße an alle", relayed);
 			Assert.DoesNotContain("Ping", relayed);
 		}
 
@@ -107,13 +106,14 @@ namespace AsyncHandler.Tests
 			File.Delete(saved);
 			byte[] sound = File.ReadAllBytes(AppDomain.CurrentDomain.BaseDirectory + "/Sounds/silence.wav");
 			Assert.True(server.InitServer(false));
-			// The one-shot sender of MainWindow: it hears its own sound and may then be closed.
+			// The one-shot sender of MainWindow sends right on connecting; it hears its own sound and
+			// may then be closed.
 			AsyncClient client = Connect();
 			int canBeClosed = 0;
 			client.OnCanBeClosed += (s, ok) => canBeClosed++;
 			client.wasOneTimeSender = true;
-			Assert.True(WaitFor(() => count == 1));
-
+			// A frame too long for the length field is refused before anything is sent.
+			Assert.Throws<InvalidDataException>(() => client.SendData(new string('A', 1000000)));
 			client.SendData(new NetPackClass { Net_ID = 10, Net_Name = "relayed.wav", Net_B64 = Convert.ToBase64String(sound) }.toJson());
 			// Once as playback starts, once as it stops.
 			Assert.True(WaitFor(() => canBeClosed == 2));
@@ -131,6 +131,7 @@ namespace AsyncHandler.Tests
 			Assert.True(WaitFor(() => count == 1));
 			raw.Client.Send(Encoding.ASCII.GetBytes("abcdefg{}"));
 			Assert.True(WaitFor(() => File.Exists(log) && File.ReadAllText(log).Contains("Invalid frame length.")));
+			Assert.True(WaitFor(() => count == 0));
 			server.CloseConnection();
 
 			TcpListener fakeServer = new TcpListener(IPAddress.Loopback, 3781);
@@ -141,6 +142,33 @@ namespace AsyncHandler.Tests
 			sockets.Add(accepted);
 			accepted.Client.Send(Encoding.ASCII.GetBytes("abcdefg{}"));
 			Assert.True(WaitFor(() => !client.Connected));
+		}
+
+		[Fact]
+		public void ACutShortOrBrokenFrameOrAClosedPeerDropsTheConnection()
+		{
+			// The body never comes: the server gives up waiting for it and drops the sender.
+			Assert.True(server.InitServer(false));
+			TcpClient raw = ConnectRaw();
+			Assert.True(WaitFor(() => count == 1));
+			raw.Client.Send(Encoding.ASCII.GetBytes("000050|"));
+			raw.Close();
+			Assert.True(WaitFor(() => count == 0, 1000));
+			server.CloseConnection();
+
+			TcpListener fakeServer = new TcpListener(IPAddress.Loopback, 3781);
+			sockets.Add(fakeServer);
+			fakeServer.Start();
+			// A body that is not JSON, a body that never comes, a server that closes: the client stops.
+			foreach (string frame in new[] { "000003|{]}", "000050|", "" })
+			{
+				AsyncClient client = Connect();
+				TcpClient accepted = fakeServer.AcceptTcpClient();
+				sockets.Add(accepted);
+				accepted.Client.Send(Encoding.ASCII.GetBytes(frame));
+				accepted.Close();
+				Assert.True(WaitFor(() => !client.Connected, 1000), frame);
+			}
 		}
 
 		[Fact]

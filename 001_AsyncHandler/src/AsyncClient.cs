@@ -37,7 +37,7 @@ namespace AsyncHandler
 
 				client.Connect(ip, 3781);
 				Connected = true;
-				client.Client.BeginReceive(new byte[client.Available], 0, client.Available, SocketFlags.None, DataReceived, client);
+				client.Client.BeginReceive(new byte[0], 0, 0, SocketFlags.None, DataReceived, client);
 			}
 			catch (Exception)
 			{
@@ -49,9 +49,11 @@ namespace AsyncHandler
 
 		public void SendData(string nt)
 		{
-			byte[] sendBytes = Encoding.ASCII.GetBytes(nt);
+			byte[] sendBytes = Encoding.UTF8.GetBytes(nt);
+			if (sendBytes.Length > 999999)
+				throw new InvalidDataException("Frame too large.");
 			string sendString = fillString(sendBytes.Length.ToString()) + "|" + nt;
-			sendBytes = Encoding.ASCII.GetBytes(sendString);
+			sendBytes = Encoding.UTF8.GetBytes(sendString);
 			client.Client.Send(sendBytes);
 		}
 		string fillString(string n)
@@ -81,7 +83,8 @@ namespace AsyncHandler
 
 				int AvailableTimes = 10;
 				int received = 0;
-				while (cl.Available < size - 10)
+				int waitTimes = 500;
+				while (cl.Available < size - 10 && waitTimes-- > 0)
 					Thread.Sleep(10);
 
 				while (AvailableTimes > 0 && received < size)
@@ -96,15 +99,29 @@ namespace AsyncHandler
 						AvailableTimes--;
 					}
 				}
-				string enc = Encoding.ASCII.GetString(data).Trim();
-				NetPackClass pack = JsonConvert.DeserializeObject<NetPackClass>(enc);
+				string enc = Encoding.UTF8.GetString(data).Trim();
+				NetPackClass pack;
+				try
+				{
+					pack = JsonConvert.DeserializeObject<NetPackClass>(enc) ?? throw new InvalidDataException("Invalid frame.");
+				}
+				catch (Exception)
+				{
+					Connected = false;
+					return;
+				}
 				Thread th = new Thread(() => SwitchPack(pack));
 				th.Start();
+			}
+			else
+			{
+				Connected = false;
+				return;
 			}
 			try
 			{
 				cl.Client.EndReceive(ar);
-				cl.Client.BeginReceive(new byte[cl.Available], 0, cl.Available, SocketFlags.None, DataReceived, cl);
+				cl.Client.BeginReceive(new byte[0], 0, 0, SocketFlags.None, DataReceived, cl);
 			}
 			catch (Exception)
 			{

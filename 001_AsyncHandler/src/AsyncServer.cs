@@ -94,7 +94,7 @@ namespace AsyncHandler
 					AllClients.Add(cl);
 					OnClientsChanged?.Invoke(this, AllClients.Count);
 				}
-				cl.Client.BeginReceive(new byte[cl.Available], 0, cl.Available, SocketFlags.None, DataReceived, cl);
+				cl.Client.BeginReceive(new byte[0], 0, 0, SocketFlags.None, DataReceived, cl);
 				WriteLog("client accepted");
 			}
 			catch (Exception ex)
@@ -126,7 +126,8 @@ namespace AsyncHandler
 
 					int AvailableTimes = 10;
 					int received = 0;
-					while (cl.Available < size - 10)
+					int waitTimes = 500;
+					while (cl.Available < size - 10 && waitTimes-- > 0)
 						Thread.Sleep(10);
 
 					while (AvailableTimes > 0 && received < size)
@@ -141,8 +142,8 @@ namespace AsyncHandler
 							AvailableTimes--;
 						}
 					}
-					string enc = Encoding.ASCII.GetString(data).Trim();
-					NetPackClass pack = JsonConvert.DeserializeObject<NetPackClass>(enc);
+					string enc = Encoding.UTF8.GetString(data).Trim();
+					NetPackClass pack = JsonConvert.DeserializeObject<NetPackClass>(enc) ?? throw new InvalidDataException("Invalid frame.");
 					Thread th = new Thread(() => SwitchPack(pack, enc));
 					th.Start();
 				}
@@ -156,10 +157,13 @@ namespace AsyncHandler
 				}
 				if (!cl.Connected) return;
 				cl.Client.EndReceive(ar);
-				cl.Client.BeginReceive(new byte[cl.Available], 0, cl.Available, SocketFlags.None, DataReceived, cl);
+				cl.Client.BeginReceive(new byte[0], 0, 0, SocketFlags.None, DataReceived, cl);
 			}
 			catch (Exception g)
 			{
+				TcpClient cl = ar.AsyncState as TcpClient;
+				AllClients.Remove(cl);
+				cl.Client.Dispose();
 				OnClientsChanged?.Invoke(this, AllClients.Count);
 				if (g.Message != "Eine vorhandene Verbindung wurde vom Remotehost geschlossen.")
 					WriteLog(g.Message);
@@ -184,13 +188,13 @@ namespace AsyncHandler
 					Debug.WriteLine(pack.Net_Name);
 					break;
 				case 1:
-					foreach (TcpClient cl in AllClients)
+					foreach (TcpClient cl in AllClients.ToArray())
 					{
 						try
 						{
-							byte[] sendBytes = Encoding.ASCII.GetBytes(data);
+							byte[] sendBytes = Encoding.UTF8.GetBytes(data);
 							string sendString = fillString(sendBytes.Length.ToString()) + "|" + data;
-							sendBytes = Encoding.ASCII.GetBytes(sendString);
+							sendBytes = Encoding.UTF8.GetBytes(sendString);
 							cl.Client.Send(sendBytes);
 						}
 						catch (Exception)
@@ -198,15 +202,17 @@ namespace AsyncHandler
 							safeClients.Add(cl);
 						}
 					}
+					foreach (TcpClient cl in safeClients)
+						AllClients.Remove(cl);
 					break;
 				case 10:
-					foreach (TcpClient cl in AllClients)
+					foreach (TcpClient cl in AllClients.ToArray())
 					{
 						try
 						{
-							byte[] sendBytes = Encoding.ASCII.GetBytes(data);
+							byte[] sendBytes = Encoding.UTF8.GetBytes(data);
 							string sendString = fillString(sendBytes.Length.ToString()) + "|" + data;
-							sendBytes = Encoding.ASCII.GetBytes(sendString);
+							sendBytes = Encoding.UTF8.GetBytes(sendString);
 							cl.Client.Send(sendBytes);
 						}
 						catch (Exception)
