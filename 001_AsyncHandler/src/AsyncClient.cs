@@ -193,6 +193,8 @@ namespace AsyncHandler
 			_output = new DirectSoundOut(50);
 
 			_output.PlaybackStopped += _output_PlaybackStopped;
+			AudioFileReader reader = _audioFileReader;
+			_output.PlaybackStopped += (s, e) => reader.Dispose();
 
 			WaveChannel32 wc = new WaveChannel32(_audioFileReader);
 			wc.PadWithZeroes = false;
@@ -209,8 +211,7 @@ namespace AsyncHandler
 
 		void _output_PlaybackStopped(object? sender, StoppedEventArgs e)
 		{
-			_output.Dispose();
-			_audioFileReader.Dispose();
+			((DirectSoundOut)sender).Dispose();
 			Thread.Sleep(100);
 			if (wasOneTimeSender)
 				OnCanBeClosed?.Invoke(this, true);
