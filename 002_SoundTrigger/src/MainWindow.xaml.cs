@@ -26,6 +26,7 @@ namespace SoundTrigger
         bool server = false;
         bool isOneTime = false;
         private bool whilePlay = false;
+        WaveOut _waveOut;
         DispatcherTimer timer = new DispatcherTimer();
         public MainWindow()
         {
@@ -115,6 +116,7 @@ namespace SoundTrigger
                 {
                     MessageBox.Show("File not found! " + string.Join(" | ", args));
                     Close();
+                    return;
                 }
 
             }
@@ -211,9 +213,9 @@ namespace SoundTrigger
         {
             // Speak blocks, and it runs on the UI thread through Invoke, so the window is
             // unresponsive until the text has been spoken. A new synthesizer is created per
-            // message.
+            // message and disposed after it.
             Dispatcher.Invoke(() => {
-                System.Speech.Synthesis.SpeechSynthesizer talker = new System.Speech.Synthesis.SpeechSynthesizer();
+                using System.Speech.Synthesis.SpeechSynthesizer talker = new System.Speech.Synthesis.SpeechSynthesizer();
                 talker.SetOutputToDefaultAudioDevice();
                 talker.Speak(text);
             });
@@ -257,16 +259,23 @@ namespace SoundTrigger
 
         private void Button_Click_1(object sender, RoutedEventArgs e)
         {
-            // Only empty input is rejected. A name without a matching file under Sounds throws
-            // from ReadAllBytes.
+            // Only empty input is rejected. A name without a matching file under Sounds, or a
+            // sound too large for one frame, is reported in a message box.
             if (sendd.Text.Length > 0)
             {
-                string file = AppDomain.CurrentDomain.BaseDirectory + "/Sounds/" + sendd.Text;
-                NetPackClass pack = new NetPackClass();
-                pack.Net_ID = 10;
-                pack.Net_Name = sendd.Text;
-                pack.Net_B64 = Convert.ToBase64String(System.IO.File.ReadAllBytes(file));
-                Client.SendData(pack.toJson());
+                try
+                {
+                    string file = AppDomain.CurrentDomain.BaseDirectory + "/Sounds/" + sendd.Text;
+                    NetPackClass pack = new NetPackClass();
+                    pack.Net_ID = 10;
+                    pack.Net_Name = sendd.Text;
+                    pack.Net_B64 = Convert.ToBase64String(System.IO.File.ReadAllBytes(file));
+                    Client.SendData(pack.toJson());
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(ex.Message);
+                }
             }
         }
 
@@ -346,14 +355,14 @@ namespace SoundTrigger
         private void Canvas_MouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
             whilePlay = true;
-            playing();
+            if (_waveOut == null) playing();
         }
         /// <summary>
         /// The byte array is treated as headerless PCM at 48 kHz, 8-bit, mono. Each playback end
         /// restarts it while the pointer stays over the canvas.
         /// </summary>
         private void playing(){
-            WaveOut _waveOut = new WaveOut();
+            _waveOut = new WaveOut();
             IWaveProvider provider = new NAudio.Wave.RawSourceWaveStream(new MemoryStream(PunkFile.punk), new NAudio.Wave.WaveFormat(48000, 8, 1));
             _waveOut.Init(provider);
             _waveOut.Play();
@@ -363,7 +372,9 @@ namespace SoundTrigger
         private void _waveOut_PlaybackStopped(object sender, StoppedEventArgs e)
         {
             // Leaving the canvas only stops the loop after the current pass finishes. A fresh
-            // WaveOut is created per pass.
+            // WaveOut is created per pass, and the one that played is disposed.
+            _waveOut.Dispose();
+            _waveOut = null;
             if(whilePlay)playing();
         }
 
