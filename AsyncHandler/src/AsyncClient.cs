@@ -47,21 +47,21 @@ namespace AsyncHandler
 			return true;
 		}
 
-		public void SendData(string nt)
+		public void SendData(string json)
 		{
-			byte[] sendBytes = Encoding.UTF8.GetBytes(nt);
+			byte[] sendBytes = Encoding.UTF8.GetBytes(json);
 			if (sendBytes.Length > 999999)
 				throw new InvalidDataException("Frame too large.");
-			string sendString = fillString(sendBytes.Length.ToString()) + "|" + nt;
+			string sendString = fillString(sendBytes.Length.ToString()) + "|" + json;
 			sendBytes = Encoding.UTF8.GetBytes(sendString);
 			client.Client.Send(sendBytes);
 		}
 		string fillString(string n)
 		{
-			string bac = n;
+			string padded = n;
 			for (int i = n.Length; i < 6; i++)
-				bac = "0" + bac;
-			return bac;
+				padded = "0" + padded;
+			return padded;
 		}
 
 		void DataReceived(IAsyncResult ar)
@@ -143,22 +143,21 @@ namespace AsyncHandler
 					Debug.WriteLine(pack.Net_Name);
 					break;
 				case 1:
-					string text = pack.Net_B64;
-					OnSayingText?.Invoke(this, text);
+					OnSayingText?.Invoke(this, pack.Net_B64);
 					break;
 				case 10:
-					byte[] b64 = Convert.FromBase64String(pack.Net_B64);
-					string fileNam = AppDomain.CurrentDomain.BaseDirectory + "/Sounds/" + Path.GetFileName(pack.Net_Name);
+					byte[] sound = Convert.FromBase64String(pack.Net_B64);
+					string fileName = AppDomain.CurrentDomain.BaseDirectory + "/Sounds/" + Path.GetFileName(pack.Net_Name);
 					try
 					{
-						if (!File.Exists(fileNam))
-							File.WriteAllBytes(fileNam, b64);
+						if (!File.Exists(fileName))
+							File.WriteAllBytes(fileName, sound);
 					}
 					catch (Exception)
 					{
 						return;
 					}
-					PlaySound(fileNam);
+					PlaySound(fileName);
 					break;
 				default:
 					break;

@@ -63,11 +63,11 @@ namespace AsyncHandler
 
 			return true;
 		}
-		public void WriteLog(string nt)
+		public void WriteLog(string text)
 		{
 			try
 			{
-				File.AppendAllText(AppDomain.CurrentDomain.BaseDirectory + "/log.txt", nt + Environment.NewLine);
+				File.AppendAllText(AppDomain.CurrentDomain.BaseDirectory + "/log.txt", text + Environment.NewLine);
 			}
 			catch (Exception)
 			{
@@ -172,15 +172,15 @@ namespace AsyncHandler
 
 		string fillString(string n)
 		{
-			string bac = n;
+			string padded = n;
 			for (int i = n.Length; i < 6; i++)
-				bac = "0" + bac;
-			return bac;
+				padded = "0" + padded;
+			return padded;
 		}
 
 		void SwitchPack(NetPackClass pack, string data)
 		{
-			List<TcpClient> safeClients = new List<TcpClient>();
+			List<TcpClient> failedClients = new List<TcpClient>();
 			WriteLog("Pack In: "+pack.Net_Name);
 			switch (pack.Net_ID)
 			{
@@ -199,10 +199,10 @@ namespace AsyncHandler
 						}
 						catch (Exception)
 						{
-							safeClients.Add(cl);
+							failedClients.Add(cl);
 						}
 					}
-					foreach (TcpClient cl in safeClients)
+					foreach (TcpClient cl in failedClients)
 						AllClients.Remove(cl);
 					break;
 				case 10:
@@ -217,12 +217,12 @@ namespace AsyncHandler
 						}
 						catch (Exception)
 						{
-							safeClients.Add(cl);
+							failedClients.Add(cl);
 						}
 					}
-					foreach (TcpClient cl in safeClients)
+					foreach (TcpClient cl in failedClients)
 					{
-						bool check = AllClients.Remove(cl);
+						AllClients.Remove(cl);
 					}
 					break;
 				default:
