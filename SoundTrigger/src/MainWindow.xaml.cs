@@ -94,12 +94,12 @@ namespace SoundTrigger
                     if(arg.StartsWith("SAY|"))
                     {
                         // Strips the four-character "SAY|" prefix. "SAY|hello" sends "hello".
-                        string sayd = arg.Remove(0, 4);
+                        string text = arg.Remove(0, 4);
                         Client.InitClient(false);
                         NetPackClass pack = new NetPackClass();
                         pack.Net_ID = 1;
                         pack.Net_Name = "SAY|";
-                        pack.Net_B64 = sayd;
+                        pack.Net_B64 = text;
                         Client.SendData(pack.toJson());
                         failed = false;
                         Client.wasOneTimeSender = true;
@@ -337,16 +337,16 @@ namespace SoundTrigger
 
         private void Button_Click_5(object sender, RoutedEventArgs e)
         {
-            GetMySounds();
+            DumpSound();
         }
 
 
 
-        private byte[] GetMySounds()
+        private byte[] DumpSound()
         {
             // The path has no separator after BaseDirectory, which already ends with one.
             byte[] buf = File.ReadAllBytes(AppDomain.CurrentDomain.BaseDirectory + "cyber.wav");
-            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "cyber.txt",String.Join<byte>(",", buf.ToArray()));
+            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "cyber.txt",String.Join<byte>(",", buf));
             return buf;
         }
 
